@@ -294,7 +294,7 @@ namespace Tuoping {
         }
 
         private void Caption(Panel parent, string text, int x, int y) {
-            parent.Controls.Add(new Label { Text = text, ForeColor = C_MUTED, AutoSize = false, Location = new Point(x, y), Size = new Size(90, 22) });
+            parent.Controls.Add(new Label { Text = text, ForeColor = C_MUTED, AutoSize = true, Location = new Point(x, y) });
         }
 
         private Button MakeButton(Panel parent, string text, int x, int y, int w, bool primary) {
