@@ -7,7 +7,7 @@ set -e
 here=$(cd "$(dirname "$0")" && pwd)
 
 deps() {
-  local pkgs="mono-complete xvfb x11-utils xdotool imagemagick ffmpeg gcc make libx11-dev libxres-dev fonts-wqy-microhei openssl"
+  local pkgs="mono-complete xvfb x11-utils xdotool imagemagick ffmpeg gcc make libx11-dev libxres-dev libturbojpeg0-dev fonts-wqy-microhei openssl"
   local missing=$(for p in $pkgs; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
   if [ -n "$missing" ]; then
     apt-get update -q
@@ -17,6 +17,7 @@ deps() {
 
 build() {
   dotnet build "$here/tests/Tuoping.Tests.csproj" -nologo -v q
+  gcc -shared -fPIC -O2 -o "$here/stubs/user32/libuser32.so" "$here/stubs/user32/user32.c" -lX11 -lXRes
   bash "$here/stubs/setup.sh"
 }
 
