@@ -517,7 +517,7 @@ namespace Tuoping
         /// <summary>
         /// Scans for 3-byte and 4-byte Annex B start codes and records each NAL unit's type from
         /// the low 5 bits of its header byte. The last unit found is never consumed, because its
-        /// end is not yet known.
+        /// end is not yet known, and with AUDs nothing from the last AUD on is consumed.
         /// </summary>
         private int FeedH264(List<byte> buf)
         {
@@ -555,8 +555,13 @@ namespace Tuoping
             {
                 if (types[s2] == 9)
                 {
+                    // A frame runs from this AUD to the next one. Without a next AUD the frame is
+                    // not complete yet and stays in the buffer.
                     int aud = starts[s2];
-                    int end2 = starts[s2 + 1];
+                    int next = s2 + 1;
+                    while (next < starts.Count && types[next] != 9) next++;
+                    if (next == starts.Count) break;
+                    int end2 = starts[next];
                     if (end2 > aud)
                     {
                         byte[] frame = new byte[end2 - aud];

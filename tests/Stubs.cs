@@ -32,8 +32,9 @@ namespace Tuoping.Tests {
         }
 
         public static void WaitFor(Func<bool> done, string what, int ms = 15000) {
-            for (int i = 0; i < ms / 50 && !done(); i++) Thread.Sleep(50);
-            Assert.True(done(), "等待超时：" + what);
+            bool ok = false;
+            for (int i = 0; i < ms / 50 && !(ok = done()); i++) Thread.Sleep(50);
+            Assert.True(ok, "等待超时：" + what);
         }
     }
 }
