@@ -55,7 +55,7 @@ namespace Tuoping {
             try {
                 object list;
                 if (!d.TryGetValue("servers", out list)) return;
-                var items = list as IEnumerable<object>;
+                var items = list as System.Collections.IEnumerable;
                 if (items == null) return;
                 if (ReadServerManual()) return; // 用户已手动指定服务器时，尊重手动选择，不自动择优
                 var cands = new List<KeyValuePair<string, int>>();
