@@ -19,6 +19,7 @@ namespace Tuoping {
         private UsbBridge _usb;
         private System.Windows.Forms.Timer _usbTimer;
         private bool _usbProbing;
+        private bool _logShown;     // 状态行正显示 Log 的出错原因，随后的断开提示不覆盖它
         private AccountInfo _account;
 
         private Panel loginPanel, mainPanel;
@@ -202,14 +203,14 @@ namespace Tuoping {
             relay.AccountToken = _account.Token;
             relay.DeviceId = DeviceIdentity.GetId();
             relay.DeviceName = Environment.MachineName;
-            relay.CodeReceived += code => Ui(delegate { lblCode.Text = code; lblStatus.Text = "请在平板上输入配对码"; });
+            relay.CodeReceived += code => Ui(delegate { lblCode.Text = code; lblStatus.Text = "请在平板上输入配对码"; _logShown = false; });
             relay.Paired += delegate {
-                Ui(delegate { lblStatus.Text = "已配对，正在推送画面"; });
+                Ui(delegate { lblStatus.Text = "已配对，正在推送画面"; _logShown = false; });
                 StartStreaming(relay);
             };
-            relay.Disconnected += msg => Ui(delegate { lblCode.Text = "------"; lblStatus.Text = msg; });
-            relay.Log += msg => Ui(delegate { lblStatus.Text = msg; });
-            relay.RouteChanged += route => Ui(delegate { lblStatus.Text = "已连接服务器（" + route + "），正在获取配对码…"; });
+            relay.Disconnected += msg => Ui(delegate { lblCode.Text = "------"; if (!_logShown) lblStatus.Text = msg; });
+            relay.Log += msg => Ui(delegate { lblStatus.Text = msg; _logShown = true; });
+            relay.RouteChanged += route => Ui(delegate { lblStatus.Text = "已连接服务器（" + route + "），正在获取配对码…"; _logShown = false; });
             relay.FrameReceived += (type, payload) => Ui(delegate { lblStatus.Text = "收到平板消息：类型 " + type + "，" + payload.Length + " 字节"; });
             txtServer.Text = relay.ServerHost + ":" + relay.ServerPort;
             _relay = relay;
