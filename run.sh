@@ -7,7 +7,7 @@ set -e
 here=$(cd "$(dirname "$0")" && pwd)
 
 deps() {
-  local pkgs="mono-complete xvfb x11-utils xdotool imagemagick ffmpeg gcc make libx11-dev libxres-dev libturbojpeg0-dev fonts-wqy-microhei openssl"
+  local pkgs="mono-complete xvfb x11-utils xdotool ffmpeg gcc libx11-dev libxres-dev libturbojpeg0-dev fonts-wqy-microhei openssl"
   local missing=$(for p in $pkgs; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
   if [ -n "$missing" ]; then
     apt-get update -q
