@@ -14,6 +14,7 @@ namespace Tuoping {
         public const string CurrentVersion = "1.4.12";
         public static void Check(IWin32Window owner) {
             ThreadPool.QueueUserWorkItem(delegate {
+                var form = owner as Form;
                 try {
                     try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; } catch { }
                     var req = (HttpWebRequest)WebRequest.Create("https://relay.example/api/version?platform=win&version=" + CurrentVersion);
@@ -28,7 +29,6 @@ namespace Tuoping {
                         // 自动择优：从线路列表挑选 TCP 握手延迟最低的可用线路，持久化写入 server.txt
                         TryPickFastestServer(js);
                         if (!string.IsNullOrEmpty(ver) && ver != CurrentVersion) {
-                            var form = owner as Form;
                             Action a = () => {
                                 var dr = MessageBox.Show(owner, "发现新版本 " + ver + "\n\n" + notes + "\n\n是否立即下载并自动更新？", "拓屏更新", MessageBoxButtons.YesNo, MessageBoxIcon.Information);
                                 if (dr == DialogResult.Yes && form != null) {
@@ -41,11 +41,13 @@ namespace Tuoping {
                             };
                             if (form != null && form.IsHandleCreated) form.BeginInvoke(a); else a();
                         } else {
-                            MessageBox.Show(owner, "当前已是最新版本 " + CurrentVersion, "拓屏更新", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                            Action ok = () => MessageBox.Show(owner, "当前已是最新版本 " + CurrentVersion, "拓屏更新", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                            if (form != null && form.IsHandleCreated) form.BeginInvoke(ok); else ok();
                         }
                     }
                 } catch (Exception ex) {
-                    MessageBox.Show(owner, "检查更新失败：" + ex.Message, "拓屏更新", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    Action fail = () => MessageBox.Show(owner, "检查更新失败：" + ex.Message, "拓屏更新", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    if (form != null && form.IsHandleCreated) form.BeginInvoke(fail); else fail();
                 }
             });
         }
@@ -180,8 +182,10 @@ namespace Tuoping {
                 if (owner != null && owner.IsHandleCreated) owner.BeginInvoke(new Action(() => Application.Exit()));
             } catch (Exception ex) {
                 progress.UpdateProgress(0, "更新失败：" + ex.Message);
-                if (owner != null && owner.IsHandleCreated) owner.BeginInvoke(new Action(() =>
-                    MessageBox.Show((IWin32Window)owner, "自动更新失败：" + ex.Message + "\n\n可手动到 https://relay.example/download/win 下载最新版。", "拓屏更新", MessageBoxButtons.OK, MessageBoxIcon.Warning)));
+                if (owner != null && owner.IsHandleCreated) owner.BeginInvoke(new Action(() => {
+                    MessageBox.Show((IWin32Window)owner, "自动更新失败：" + ex.Message + "\n\n可手动到 https://relay.example/download/win 下载最新版。", "拓屏更新", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    progress.Close();
+                }));
             }
         }
     }

@@ -43,6 +43,29 @@ namespace Tuoping.Tests {
         }
 
         [Fact]
+        public void TheAnswerIsShownOnTheOwnersThread() {
+            Stubs.Server.Version = UpdateChecker.CurrentVersion;
+            using (Form owner = new Form()) {
+                IntPtr handle = owner.Handle; // 和显示着的主窗口一样已有句柄
+                List<Form> open = new List<Form>();
+                foreach (Form f in Application.OpenForms) open.Add(f);
+                Form box = null;
+                bool onOwnerThread = false;
+                Timer timer = new Timer { Interval = 50 };
+                timer.Tick += delegate {
+                    foreach (Form f in Application.OpenForms)
+                        if (!open.Contains(f) && box == null) { box = f; onOwnerThread = !f.InvokeRequired; f.BeginInvoke(new Action(f.Close)); }
+                };
+                timer.Start();
+                UpdateChecker.Check(owner);
+                Stubs.WaitFor(() => { Application.DoEvents(); return box != null; }, "更新提示");
+                timer.Stop();
+                Assert.Equal("拓屏更新", box.Text);
+                Assert.True(onOwnerThread);
+            }
+        }
+
+        [Fact]
         public void PicksTheFastestReachableServerUnlessOneWasChosenByHand() {
             string settings = Path.Combine(Stubs.FreshAppData(), "Tuoping", "server.txt");
             TcpListener open = new TcpListener(IPAddress.Loopback, 0);
