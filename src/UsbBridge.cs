@@ -85,8 +85,10 @@ namespace Tuoping {
         upstream.Connect(UpstreamHost, UpstreamPort);
         NetworkStream a = client.GetStream();
         NetworkStream b = upstream.GetStream();
-        Thread t1 = new Thread(() => Copy(a, b)) { IsBackground = true };
-        Thread t2 = new Thread(() => Copy(b, a)) { IsBackground = true };
+        // When one direction ends, its end of stream is passed on by shutting down the sending
+        // side of the other socket, so the far peer can finish the other direction.
+        Thread t1 = new Thread(() => { Copy(a, b); try { upstream.Client.Shutdown(SocketShutdown.Send); } catch { } }) { IsBackground = true };
+        Thread t2 = new Thread(() => { Copy(b, a); try { client.Client.Shutdown(SocketShutdown.Send); } catch { } }) { IsBackground = true };
         t1.Start(); t2.Start();
         // Both sockets are closed only after both directions have ended, each by EOF or by an
         // exception.

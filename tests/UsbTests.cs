@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 namespace Tuoping.Tests {
@@ -54,6 +56,26 @@ namespace Tuoping.Tests {
                 usb.EnsureReverse();
                 Assert.Equal("USB 通道已开启（HDC 数据线设备）", usb.AdbStatus);
             } finally { usb.Stop(); }
+        }
+
+        [Fact]
+        public void TheTabletsEndOfStreamReachesTheServer() {
+            TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            UsbBridge usb = new UsbBridge { UpstreamHost = "127.0.0.1", UpstreamPort = ((IPEndPoint)server.LocalEndpoint).Port, LocalPort = 17803 };
+            Assert.True(usb.Start());
+            try {
+                using (TcpClient tablet = new TcpClient("127.0.0.1", 17803)) tablet.GetStream().Write(new byte[] { 1, 2, 3 }, 0, 3);
+                using (TcpClient upstream = server.AcceptTcpClient()) {
+                    // 服务器一侧保持连接，只等平板的结束标志
+                    NetworkStream s = upstream.GetStream();
+                    s.ReadTimeout = 5000;
+                    byte[] buf = new byte[16];
+                    int total = 0, n;
+                    while ((n = s.Read(buf, total, buf.Length - total)) > 0) total += n;
+                    Assert.Equal(3, total);
+                }
+            } finally { usb.Stop(); server.Stop(); }
         }
     }
 }
