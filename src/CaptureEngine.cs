@@ -257,8 +257,8 @@ namespace Tuoping
                 RECT cr; POINT zero = new POINT { X = 0, Y = 0 };
                 if (GetClientRect(hwnd, out cr) && ClientToScreen(hwnd, ref zero))
                 {
-                    // This is stored as soon as the client origin is known, even if the crop below
-                    // does not fit.
+                    // This is stored as soon as the client origin is known. If the crop below does
+                    // not fit, the window's own corner replaces it before the uncropped return.
                     _lastClientOrigin = new Point(zero.X, zero.Y);
                     int cw = Math.Max(2, cr.Right - cr.Left), ch = Math.Max(2, cr.Bottom - cr.Top);
                     // Gives the client area's offset inside the window bitmap. For example, a
@@ -277,6 +277,7 @@ namespace Tuoping
                         return cropped;
                     }
                 }
+                _lastClientOrigin = rect.Location;
                 return bmp;
             }
             catch { return null; }
@@ -416,7 +417,8 @@ namespace Tuoping
                         + "-vf \"hwdownload,format=bgra,scale=" + maxW + ":-2\" "
                         + encoder
                 };
-                _ffmpeg = Process.Start(psi);
+                Process proc = Process.Start(psi);
+                _ffmpeg = proc;
                 // The key is set only after a successful start. If start throws, it stays empty
                 // because StopFfmpeg cleared it.
                 _ffmpegKey = key;
@@ -428,13 +430,13 @@ namespace Tuoping
                 {
                     // stderr is drained so that ffmpeg cannot stall on a full pipe. The loop ends
                     // at end of stream when the process exits.
-                    try { while (_ffmpeg != null && _ffmpeg.StandardError.ReadLine() != null) { } }
+                    try { while (proc.StandardError.ReadLine() != null) { } }
                     catch { }
                 });
                 errThr.IsBackground = true;
                 errThr.Start();
 
-                _ffmpegThread = new Thread(() => ReadFfmpegFrames(_ffmpeg));
+                _ffmpegThread = new Thread(() => ReadFfmpegFrames(proc));
                 _ffmpegThread.IsBackground = true;
                 _ffmpegThread.Name = "TuopingFfmpegReader";
                 _ffmpegThread.Start();
@@ -488,6 +490,7 @@ namespace Tuoping
                 {
                     _ffmpegFailed = true; _ffmpegFailedAt = DateTime.Now;
                 }
+                if (proc != null) proc.Dispose();
             }
         }
 
