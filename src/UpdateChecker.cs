@@ -183,7 +183,7 @@ namespace Tuoping {
             } catch (Exception ex) {
                 progress.UpdateProgress(0, "更新失败：" + ex.Message);
                 if (owner != null && owner.IsHandleCreated) owner.BeginInvoke(new Action(() => {
-                    MessageBox.Show((IWin32Window)owner, "自动更新失败：" + ex.Message + "\n\n可手动到 https://relay.example/download/win 下载最新版。", "拓屏更新", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    MessageBox.Show(owner, "自动更新失败：" + ex.Message + "\n\n可手动到 https://relay.example/download/win 下载最新版。", "拓屏更新", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     progress.Close();
                 }));
             }
