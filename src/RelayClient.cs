@@ -103,7 +103,7 @@ namespace Tuoping {
             Dbg("Got code");
             try { CodeReceived(code); } catch { }
 
-            _ssl.ReadTimeout = -1; // wait for peer
+            _ssl.ReadTimeout = Timeout.Infinite; // wait for peer
             Dbg("Waiting PAIRED...");
 
             line = ReadLine();
