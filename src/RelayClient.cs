@@ -154,8 +154,8 @@ namespace Tuoping {
                     if (ms.Length > 0) return Encoding.UTF8.GetString(ms.ToArray());
                     return null;
                 }
-                if (b == (int)'\n') break;
-                if (b == (int)'\r') continue;
+                if (b == '\n') break;
+                if (b == '\r') continue;
                 ms.WriteByte((byte)b);
                 if (ms.Length > 4096) throw new IOException("协议行过长");
             }
