@@ -269,9 +269,9 @@ namespace Tuoping
                     if (offX >= 0 && offY >= 0 && offX + cw <= bmp.Width && offY + ch <= bmp.Height)
                     {
                         Bitmap cropped = new Bitmap(cw, ch, PixelFormat.Format24bppRgb);
-                        using (Graphics g2 = Graphics.FromImage(cropped))
+                        using (Graphics g = Graphics.FromImage(cropped))
                         {
-                            g2.DrawImage(bmp, new Rectangle(0, 0, cw, ch), new Rectangle(offX, offY, cw, ch), GraphicsUnit.Pixel);
+                            g.DrawImage(bmp, new Rectangle(0, 0, cw, ch), new Rectangle(offX, offY, cw, ch), GraphicsUnit.Pixel);
                         }
                         bmp.Dispose();
                         return cropped;
@@ -314,10 +314,10 @@ namespace Tuoping
                                 // The output buffer is allocated by turbojpeg, so it is copied
                                 // into a managed array and then released with tjFree.
                                 int len = (int)(ulong)jpegSize;
-                                byte[] out_ = new byte[len];
-                                Marshal.Copy(jpegBuf, out_, 0, len);
+                                byte[] jpeg = new byte[len];
+                                Marshal.Copy(jpegBuf, jpeg, 0, len);
                                 tjFree(jpegBuf);
-                                return out_;
+                                return jpeg;
                             }
                             if (jpegBuf != IntPtr.Zero) tjFree(jpegBuf);
                         }
@@ -618,8 +618,8 @@ namespace Tuoping
             try
             {
                 // An ffmpeg.exe beside the application takes precedence over one found on PATH.
-                string appDir = System.IO.Path.Combine(System.Windows.Forms.Application.StartupPath, "ffmpeg.exe");
-                if (File.Exists(appDir)) return appDir;
+                string local = System.IO.Path.Combine(System.Windows.Forms.Application.StartupPath, "ffmpeg.exe");
+                if (File.Exists(local)) return local;
                 // PATH 上搜索
                 var psi = new ProcessStartInfo("where.exe", "ffmpeg") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true };
                 using (Process p = Process.Start(psi))
