@@ -159,12 +159,12 @@ namespace Tuoping
                 // through to GDI.
                 if (jpg != null)
                 {
-                    Rectangle rc2 = SourceRect();
+                    Rectangle source = SourceRect();
                     int mw = EffectiveMaxWidth();
                     // Height follows the source aspect ratio at ffmpeg's output width. For
                     // example, a 2560×1440 monitor at width 1920 gives 1080. mw is never below
                     // 320.
-                    int mh = Math.Max(2, (int)Math.Round((double)rc2.Height * mw / Math.Max(1, rc2.Width)));
+                    int mh = Math.Max(2, (int)Math.Round((double)source.Height * mw / Math.Max(1, source.Width)));
                     return new CapturedFrame { Jpeg = jpg, Width = mw, Height = mh };
                 }
                 // ddagrab 启动中但当前帧未就绪 → 返回 null(跳过，不发 GDI 帧)
@@ -554,45 +554,45 @@ namespace Tuoping
             if (starts.Count == 0) return 0;
 
             int consumed = 0;
-            for (int s2 = 0; s2 + 1 < starts.Count; s2++)
+            for (int unit = 0; unit + 1 < starts.Count; unit++)
             {
-                if (types[s2] == 9)
+                if (types[unit] == 9)
                 {
                     // A frame runs from this AUD to the next one. Without a next AUD the frame is
                     // not complete yet and stays in the buffer.
-                    int aud = starts[s2];
-                    int next = s2 + 1;
+                    int aud = starts[unit];
+                    int next = unit + 1;
                     while (next < starts.Count && types[next] != 9) next++;
                     if (next == starts.Count) break;
-                    int end2 = starts[next];
-                    if (end2 > aud)
+                    int end = starts[next];
+                    if (end > aud)
                     {
-                        byte[] frame = new byte[end2 - aud];
+                        byte[] frame = new byte[end - aud];
                         buf.CopyTo(aud, frame, 0, frame.Length);
                         _ffmpegLatest = frame;
                         _frameCount++;
-                        consumed = end2;
+                        consumed = end;
                     }
                 }
             }
             if (consumed > 0) return consumed;
 
             // 回退：没有 AUD 时，以图像切片(类型 1 / 5)作为帧边界
-            for (int s3 = 0; s3 + 1 < starts.Count; s3++)
+            for (int unit = 0; unit + 1 < starts.Count; unit++)
             {
-                int t = types[s3];
+                int t = types[unit];
                 if (t == 1 || t == 5)
                 {
                     // Each fallback frame starts where the previous consumed span ended, so units
                     // that come before a slice are kept with that slice.
-                    int end3 = starts[s3 + 1];
-                    if (end3 > consumed)
+                    int end = starts[unit + 1];
+                    if (end > consumed)
                     {
-                        byte[] frame = new byte[end3 - consumed];
+                        byte[] frame = new byte[end - consumed];
                         buf.CopyTo(consumed, frame, 0, frame.Length);
                         _ffmpegLatest = frame;
                         _frameCount++;
-                        consumed = end3;
+                        consumed = end;
                     }
                 }
             }
