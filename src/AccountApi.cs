@@ -112,9 +112,9 @@ namespace Tuoping
                 string file = Path.Combine(dir, "device.id");
                 if (File.Exists(file))
                 {
-                    string ids = File.ReadAllText(file).Trim();
+                    string stored = File.ReadAllText(file).Trim();
                     // A stored id shorter than 8 characters is treated as damaged and is replaced.
-                    if (ids.Length >= 8) return ids;
+                    if (stored.Length >= 8) return stored;
                 }
                 // The random GUID makes each new id unique even on the same machine and user. The
                 // hash only turns the result into fixed-length text.
